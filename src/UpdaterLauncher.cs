@@ -70,7 +70,7 @@ namespace UpdaterLauncher
                 FileName = "msiexec",
                 Arguments = args,
                 UseShellExecute = true,
-                Verb = null
+                Verb = elevate ? "runas" : null
             });
 
             proc.WaitForExit();
